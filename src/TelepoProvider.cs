@@ -28,7 +28,7 @@ namespace Device.Telepo
                 throw new InvalidOperationException( "Username is not a valid email address" );
             }
 
-            return new TelepoRestClient( null, server )
+            return new TelepoRestClient( AccessToken, server )
             {
                 User = username,
                 Domain = domain,
@@ -61,8 +61,8 @@ namespace Device.Telepo
         {
             using ( var client = RestClientForUser( credentials.ServerOrDefault, credentials.Username, credentials.Password ) )
             {
-                // A freshly built client never has a token, so this branch runs on every call and
-                // authenticates first; the stored AccessToken is written but never read back here.
+                // The client starts with the stored AccessToken; without one, or on the retry, it
+                // authenticates first and stores the fresh token.
                 if ( options || client.Token.IsNullOrEmpty() )
                 {
                     await client.Authenticate().ConfigureAwait( false );

@@ -140,6 +140,12 @@ namespace Device.Telepo.Client
             return RequestAsync<T>(path, HttpMethod.Get, args, options);
         }
 
+        private async Task<T> RequestAsync<T>( string path, HttpMethod method, NameValueCollection args = null, bool options = true, HttpContent content = null )
+        {
+            var text = await RequestAsync( path, method, args, options, content ).ConfigureAwait( false );
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<T>( text );
+        }
+
         private async Task<string> RequestAsync( string path, HttpMethod method, NameValueCollection args = null, bool options = true, HttpContent content = null)
         {
             // Because path starts with "/", it replaces any path already present in BaseUrl rather

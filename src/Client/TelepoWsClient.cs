@@ -12,8 +12,7 @@ namespace Device.Telepo.Client
     public partial class TelepoWsClient : IDisposable
     {
         /// <summary>
-        /// Milliseconds, by its name a bound on waiting for a pending reply; nothing shown here
-        /// reads it.
+        /// Milliseconds that SendForResult waits for the reply.
         /// </summary>
         public const int PendingWaitTimeout = 5000;
 
@@ -151,6 +150,23 @@ namespace Device.Telepo.Client
             {
                 throw new Exception("Login failed");
             }
+        }
+
+        /// <summary>
+        /// Sends the request and waits for the reply of type T, which OnMessageReceived hands over
+        /// through _pendingRequests.
+        /// </summary>
+        private async Task<T> SendForResult<T>(object request)
+        {
+            var tcs = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _pendingRequests[typeof(T)] = tcs;
+            await Send(request);
+            if (await Task.WhenAny(tcs.Task, Task.Delay(PendingWaitTimeout)) != tcs.Task)
+            {
+                _pendingRequests.TryRemove(typeof(T), out _);
+                throw new TimeoutException("No reply of type " + typeof(T).Name);
+            }
+            return (T)await tcs.Task;
         }
 
         public Task Pong()
