@@ -44,10 +44,14 @@ namespace TelepoServer
             var pingInterval = TimeSpan.FromSeconds(double.Parse(App.Configuration["PingSeconds"] ?? "15", CultureInfo.InvariantCulture));
 
             App.UseWebSockets();
-            App.Use(async (context, next) =>
+            App.Use((context, next) =>
             {
-                await next();
-                Print($"{context.Request.Method} {context.Request.Path} -> {context.Response.StatusCode}");
+                context.Response.OnStarting(() =>
+                {
+                    Print($"{context.Request.Method} {context.Request.Path} -> {context.Response.StatusCode}");
+                    return Task.CompletedTask;
+                });
+                return next();
             });
 
             App.MapPost("/rest/v1/mex/{domain}/{user}", (string domain, string user, HttpRequest request) =>
@@ -191,11 +195,14 @@ namespace TelepoServer
             var socket = new EventSocket(webSocket);
             var login = JsonSerializer.Deserialize<Dictionary<string, string>>(await socket.Receive(stop.Token) ?? "{}");
             var user = _users.Find(u => u.Key == login.GetValueOrDefault("Username") && u.Password == login.GetValueOrDefault("Password"));
+            if (user != null)
+            {
+                _sockets[user.Key] = socket;
+                Print($"event connection of {user.Key}");
+            }
             await socket.Send(JsonSerializer.Serialize(new { Success = user != null, Authorized = user != null }));
             if (user == null)
                 return;
-            Print($"event connection of {user.Key}");
-            _sockets[user.Key] = socket;
             var pings = Task.Run(async () =>
             {
                 try
