@@ -77,7 +77,6 @@ namespace UC.Common.Device.Features
     [Flags]
     public enum CallAction
     {
-        None = 0,
         Hangup = 1,
         HoldResume = 2,
         Split = 4,
