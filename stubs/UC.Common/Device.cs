@@ -24,10 +24,8 @@ namespace UC.Common.Device
     {
         public DeviceDescriptionAttribute(string name)
         {
-            Name = name;
         }
 
-        public string Name { get; }
         public DeviceType DeviceType { get; set; }
     }
 

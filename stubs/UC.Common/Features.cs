@@ -110,12 +110,10 @@ namespace UC.Common.Device.Features
     {
         public Call(ITelephonyFeature parent, CallUpdateInfo info)
         {
-            Parent = parent;
             HostId = info.HostId;
             Update(info);
         }
 
-        public ITelephonyFeature Parent { get; }
         public string HostId { get; }
         public CallState State { get; private set; }
         public Contact Caller { get; private set; }
