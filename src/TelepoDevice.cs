@@ -153,7 +153,7 @@ namespace Device.Telepo
                     var defaultDevice = TelepoConst.DevicePremium;
                     // The premium device type is preferred. Without it, the first listed device
                     // type is used, and if the list holds none the premium type is still sent.
-                    if (!remotes.Devices.Device.Any(d => d.DeviceType.Equals(TelepoConst.DevicePremium, StringComparison.OrdinalIgnoreCase)))
+                    if (!remotes.Devices.Device.ToEnumerableWithNullCheck().Any(d => d.DeviceType.Equals(TelepoConst.DevicePremium, StringComparison.OrdinalIgnoreCase)))
                     {
                         var premiumDevice = remotes.Devices.Device.ToEnumerableWithNullCheck().Select(d => d.DeviceType).FirstOrDefault();
                         if (!premiumDevice.IsNullOrEmpty())
@@ -208,9 +208,8 @@ namespace Device.Telepo
                 switch (e.State)
                 {
                     case TelepoConst.CallStateConnected:
-                        // A connected event maps to Connected for outgoing calls and to Held for
-                        // incoming ones.
-                        state = isOutgoing ? CallState.Connected : CallState.Held;
+                        // A connected event maps to Connected for outgoing and incoming calls alike.
+                        state = CallState.Connected;
                         break;
                     // An incoming event with sequence number 1 falls through to default and is
                     // ignored; later incoming events mark the call as offered.
@@ -349,6 +348,7 @@ namespace Device.Telepo
                             {
                                 // Stored token is rejected: authenticate again on the next pass
                                 TelepoProvider.AccessToken = string.Empty;
+                                rest.Dispose();
                             }
                         }
                     }
@@ -374,9 +374,10 @@ namespace Device.Telepo
                 }
                 catch (Exception exc)
                 {
-                    // The REST client from above is not disposed on this path.
+                    // No state object will own either client, so both are disposed here.
                     Logger.Exception(exc, "UpdateObject","Telepo");
                     ws.Dispose();
+                    rest.Dispose();
                     throw;
                 }
 
@@ -403,7 +404,7 @@ namespace Device.Telepo
         {
             return Task.FromResult<object>(new TelepoDeviceLoadState
             {
-                Host = cfg.Host, 
+                Host = cfg.Host.IsNullOrEmpty() ? ResStrings.Current.TelepoDefaultUrl : cfg.Host, 
                 Username = cfg.Username,
                 Password = cfg.Password,
                 Domain = cfg.Domain

@@ -99,7 +99,7 @@ namespace Device.Telepo
                     new DeviceProfile( Tag )
                     {
                         Username = username,
-                        Server = creds.Server,
+                        Server = creds.ServerOrDefault,
                         Password = creds.Password,
                         Domain = domain,
                         DeviceClass = DeviceClass.Other,

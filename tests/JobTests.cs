@@ -18,7 +18,11 @@ namespace Device.Telepo.Tests
         public static readonly int Port = FreePort();
         public static string Url => $"http://127.0.0.1:{Port}";
 
-        static ServerFixture() => Environment.SetEnvironmentVariable("TelepoVersionUrl", $"ws://127.0.0.1:{Port}/telepo");
+        static ServerFixture()
+        {
+            Environment.SetEnvironmentVariable("TelepoVersionUrl", $"ws://127.0.0.1:{Port}/telepo");
+            Environment.SetEnvironmentVariable("TelepoDefaultUrl", Url);
+        }
 
         public StandIn Server { get; private set; }
 
@@ -110,6 +114,7 @@ namespace Device.Telepo.Tests
 
             Assert.Equal(("alice", "example.test", "http://server", "pw"), (profile.Username, profile.Domain, profile.Server, profile.Password));
             Assert.IsType<InvalidOperationException>(Record.Exception(() => provider.GetDeviceProfiles(new LoginCredentials { Username = "alice" }).Wait()));
+            Assert.Equal(ServerFixture.Url, (await provider.GetDeviceProfiles(new LoginCredentials { Username = "alice@example.test" })).Single().Server);
         }
 
         [Fact]
@@ -144,6 +149,11 @@ namespace Device.Telepo.Tests
             Assert.Equal(("1001", "Alice Anders", "Sales"),
                 (device.OwnerContactInt.Info.Tel, device.OwnerContactInt.Info.DisplayName, device.OwnerContactInt.Info.InternalInfo.Department));
             Assert.True(Printed("event connection of alice@example.test"));
+
+            var noHost = new TelepoDevice();
+            _loaded.Add(noHost);
+            await noHost.Load(new DeviceLoadInfo { Username = "bob", Password = "bob-secret", Domain = "example.test" });
+            Assert.True(noHost.IsReady);
         }
 
         [Fact]
@@ -196,6 +206,8 @@ namespace Device.Telepo.Tests
             Assert.Equal(CallAction.Hangup, call.Actions);
             Assert.True(Printed("POST /rest/v1/call/example.test/alice/HardPhone/ -> 200"));
             Assert.True(Printed("POST /rest/v1/call/example.test/bob/SoftPhone/ -> 200"));
+            await Calls(await Load("carol")).MakeCall(new PreparedNumber("557"), new DialingEndpoint());
+            Assert.True(Printed("POST /rest/v1/call/example.test/carol/HardPhone/ -> 200"));
             await Calls(alice).Hangup(call);
             await Calls(bob).Hangup(Calls(bob).CallHub.Calls[0]);
         }
@@ -208,6 +220,8 @@ namespace Device.Telepo.Tests
             var (call, offered) = await AliceCallsBob(alice, bob);
 
             Assert.Equal((CallState.Offered, "1001", "1002"), (offered.State, offered.Caller.Info.Tel, offered.Called.Info.Tel));
+            await _fixture.Server.Answer(offered.HostId);
+            await Until(() => Calls(bob).CallHub.Calls[0].State == CallState.Connected);
             await Calls(alice).Hangup(call);
         }
 

@@ -32,11 +32,11 @@ namespace Device.Telepo.Client
 
         private readonly bool _ownHttpClient;
 
-        public string User { get; set; } = "1004";
+        public string User { get; set; }
 
-        public string Domain { get; set; } = "siptest.example";
+        public string Domain { get; set; }
 
-        public string Password { get; set; } = "1004";
+        public string Password { get; set; }
 
         public string Platform { get; set; } = "iPad";
 

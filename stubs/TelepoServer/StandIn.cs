@@ -18,7 +18,7 @@ namespace TelepoServer
         public string Key => Name + "@" + Domain;
     }
 
-    public record ActiveCall(string Id, User Caller, string CalleeNumber, User Callee, DateTime Start);
+    public record ActiveCall(string Id, User Caller, string CalleeNumber, User Callee, DateTime Start, bool Answered = false);
 
     public class StandIn
     {
@@ -110,6 +110,10 @@ namespace TelepoServer
             App.Map("/telepo", context => EventConnection(context, pingInterval));
         }
 
+        /// <summary>The callee picks the call up on a phone of theirs, as a person would at the desk.</summary>
+        public Task Answer(string callId) =>
+            SendEvent(_calls[callId] = _calls[callId] with { Answered = true }, false, "CONNECTED", "");
+
         private void Print(string line)
         {
             Printed.Enqueue(line);
@@ -144,11 +148,11 @@ namespace TelepoServer
                 items.Insert(0, new
                 {
                     itemId = call.Id,
-                    itemType = toCaller ? "CallOut" : "Missed",
+                    itemType = toCaller ? "CallOut" : call.Answered ? "CallIn" : "Missed",
                     remoteParty = new { displayName = remoteUser == null ? remoteNumber : remoteUser.Firstname + " " + remoteUser.Lastname, number = remoteNumber, contactId = remoteUser?.Key ?? "" },
                     isSeen = false,
                     startTime = call.Start,
-                    duration = toCaller ? (int)(DateTime.UtcNow - call.Start).TotalSeconds : 0
+                    duration = toCaller || call.Answered ? (int)(DateTime.UtcNow - call.Start).TotalSeconds : 0
                 });
         }
 
