@@ -18,7 +18,7 @@ namespace TelepoServer
         public string Key => Name + "@" + Domain;
     }
 
-    public record ActiveCall(string Id, User Caller, string CalleeNumber, User Callee, DateTime Start, bool Answered = false);
+    public record ActiveCall(string Id, User Caller, string CalleeNumber, User Callee, DateTime Start);
 
     public class StandIn
     {
@@ -112,7 +112,7 @@ namespace TelepoServer
 
         /// <summary>The callee picks the call up on a phone of theirs, as a person would at the desk.</summary>
         public Task Answer(string callId) =>
-            SendEvent(_calls[callId] = _calls[callId] with { Answered = true }, false, "CONNECTED", "");
+            SendEvent(_calls[callId], false, "CONNECTED", "");
 
         private void Print(string line)
         {
@@ -148,11 +148,11 @@ namespace TelepoServer
                 items.Insert(0, new
                 {
                     itemId = call.Id,
-                    itemType = toCaller ? "CallOut" : call.Answered ? "CallIn" : "Missed",
+                    itemType = toCaller ? "CallOut" : "Missed",
                     remoteParty = new { displayName = remoteUser == null ? remoteNumber : remoteUser.Firstname + " " + remoteUser.Lastname, number = remoteNumber, contactId = remoteUser?.Key ?? "" },
                     isSeen = false,
                     startTime = call.Start,
-                    duration = toCaller || call.Answered ? (int)(DateTime.UtcNow - call.Start).TotalSeconds : 0
+                    duration = toCaller ? (int)(DateTime.UtcNow - call.Start).TotalSeconds : 0
                 });
         }
 
