@@ -11,10 +11,10 @@ namespace Device.Telepo
         public const string CallStateReleased = "RELEASED";
         public const string CallStateConnected = "CONNECTED";
         public const string CallStateIncoming = "INCOMING";
-        public const string CallDirectionO = "OUTBOUND";
+        public const string CallDirectionOutbound = "OUTBOUND";
 
-        public const string TransferItemTypeCallOut = "CallOut";
-        public const string TransferItemTypeMissed = "Missed";
+        public const string HistoryItemTypeCallOut = "CallOut";
+        public const string HistoryItemTypeMissed = "Missed";
 
         public const string DevicePremium = "HardPhone";
     }

@@ -106,11 +106,11 @@ namespace Device.Telepo
             {
                 // Only the call-out item type counts as outgoing; every other type, missed
                 // included, is treated as incoming.
-                var type = h.ItemType.Equals(TelepoConst.TransferItemTypeCallOut, StringComparison.OrdinalIgnoreCase) ? UC.Common.CallDirection.Out : UC.Common.CallDirection.In;
+                var type = h.ItemType.Equals(TelepoConst.HistoryItemTypeCallOut, StringComparison.OrdinalIgnoreCase) ? UC.Common.CallDirection.Out : UC.Common.CallDirection.In;
                 // A missed item marks only incoming calls as unanswered; outgoing calls always
                 // count as answered.
                 var isAnswered = !(type == UC.Common.CallDirection.In &&
-                    h.ItemType.Equals(TelepoConst.TransferItemTypeMissed, StringComparison.OrdinalIgnoreCase));
+                    h.ItemType.Equals(TelepoConst.HistoryItemTypeMissed, StringComparison.OrdinalIgnoreCase));
 
                 var remote = Device.CreateContact(new ContactInfo(h.RemoteParty.Number, h.RemoteParty.DisplayName));
                 // The owner is caller on outgoing items and called party on incoming ones, with
@@ -202,7 +202,7 @@ namespace Device.Telepo
                     return;
                 }
 
-                var isOutgoing = e.Direction == TelepoConst.CallDirectionO;
+                var isOutgoing = e.Direction == TelepoConst.CallDirectionOutbound;
                 var state = CallState.Unknown;
 
                 switch (e.State)
