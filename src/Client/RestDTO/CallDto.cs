@@ -14,12 +14,12 @@ namespace Device.Telepo.Client.RestDTO
         /// }
         /// </example>
         [Newtonsoft.Json.JsonProperty("call")]
-        public CallDto1 Call { get; set; }
+        public CallIdDto Call { get; set; }
 
         /// <summary>
         /// The call id is kept as a string even when it looks numeric.
         /// </summary>
-        public class CallDto1
+        public class CallIdDto
         {
             [Newtonsoft.Json.JsonProperty("callId")]
             public string CallId { get; set; }

@@ -37,12 +37,12 @@ namespace Device.Telepo.Client.RestDTO
         /// }
         /// </example>
         [Newtonsoft.Json.JsonProperty("communicationLog")]
-        public CommunicationLogDto1 CommunicationLog { get; set; }
+        public CommunicationLogContentDto CommunicationLog { get; set; }
 
         /// <summary>
         /// GeneratedAt keeps the offset of the source text, e.g. "Z" gives offset zero.
         /// </summary>
-        public class CommunicationLogDto1
+        public class CommunicationLogContentDto
         {
             [Newtonsoft.Json.JsonProperty("flushCache")]
             public bool FlushCache { get; set; }
