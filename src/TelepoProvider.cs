@@ -57,20 +57,20 @@ namespace Device.Telepo
                 });
         }
 
-        private static async Task<T> RestClientForUserWithTokenRenewal<T>( LoginCredentials credentials, Func<TelepoRestClient, Task<T>> action, bool options = false )
+        private static async Task<T> RestClientForUserWithTokenRenewal<T>( LoginCredentials credentials, Func<TelepoRestClient, Task<T>> action, bool renewToken = false )
         {
             using ( var client = RestClientForUser( credentials.ServerOrDefault, credentials.Username, credentials.Password ) )
             {
                 // The client starts with the stored AccessToken; without one, or on the retry, it
                 // authenticates first and stores the fresh token.
-                if ( options || client.Token.IsNullOrEmpty() )
+                if ( renewToken || client.Token.IsNullOrEmpty() )
                 {
                     await client.Authenticate().ConfigureAwait( false );
 
                     AccessToken = client.Token;
 
                     // Failures here propagate directly, which ends the retry chain; any exception
-                    // in the try below re-enters with options set, so at most one retry happens.
+                    // in the try below re-enters with renewToken set, so at most one retry happens.
                     return await action( client ).ConfigureAwait( false );
                 }
 

@@ -85,7 +85,7 @@ namespace Device.Telepo.Client
             // /rest/v1/mex/{domain}/{user}
             AuthenticateDto dto = await PostAsync<AuthenticateDto>( "/rest/v1/mex/" + Domain + "/" + User, dict, false ).ConfigureAwait( false );
 
-            // Every later request with options true needs this token; RequestAsync throws if it is
+            // Every later request sent withToken needs this token; RequestAsync throws if it is
             // still null.
             Token = dto.Token;
         }
@@ -130,23 +130,23 @@ namespace Device.Telepo.Client
                 } ).ConfigureAwait( false );
         }
 
-        private Task<T> PostAsync<T>(string path, NameValueCollection args = null, bool options = true, HttpContent content = null )
+        private Task<T> PostAsync<T>(string path, NameValueCollection args = null, bool withToken = true, HttpContent content = null )
         {
-            return RequestAsync<T>( path, HttpMethod.Post, args, options, content );
+            return RequestAsync<T>( path, HttpMethod.Post, args, withToken, content );
         }
 
-        private Task<T> GetAsync<T>(string path, NameValueCollection args = null, bool options = true )
+        private Task<T> GetAsync<T>(string path, NameValueCollection args = null, bool withToken = true )
         {
-            return RequestAsync<T>(path, HttpMethod.Get, args, options);
+            return RequestAsync<T>(path, HttpMethod.Get, args, withToken);
         }
 
-        private async Task<T> RequestAsync<T>( string path, HttpMethod method, NameValueCollection args = null, bool options = true, HttpContent content = null )
+        private async Task<T> RequestAsync<T>( string path, HttpMethod method, NameValueCollection args = null, bool withToken = true, HttpContent content = null )
         {
-            var text = await RequestAsync( path, method, args, options, content ).ConfigureAwait( false );
+            var text = await RequestAsync( path, method, args, withToken, content ).ConfigureAwait( false );
             return Newtonsoft.Json.JsonConvert.DeserializeObject<T>( text );
         }
 
-        private async Task<string> RequestAsync( string path, HttpMethod method, NameValueCollection args = null, bool options = true, HttpContent content = null)
+        private async Task<string> RequestAsync( string path, HttpMethod method, NameValueCollection args = null, bool withToken = true, HttpContent content = null)
         {
             // Because path starts with "/", it replaces any path already present in BaseUrl rather
             // than being appended to it.
@@ -155,7 +155,7 @@ namespace Device.Telepo.Client
             // When args is supplied, the token is written into that same collection, so the
             // caller's collection is modified.
             var query = args ?? new NameValueCollection();
-            if ( options )
+            if ( withToken )
             {
                 Token.ThrowIfNull( nameof(Token) );
                 // The token travels as a query parameter named Authorization, not as an HTTP
