@@ -98,37 +98,35 @@ namespace Device.Telepo
                 return Device.mutex.ReaderLockForResult(async state =>
                 {
                     var communicationLog = await state.RestClient.GetCommunicationLog();
-                    return communicationLog.CommunicationLog.HistoryItems.HistoryItem.Select(FilterHistoryItem).ToArray();
+                    return communicationLog.CommunicationLog.HistoryItems.HistoryItem.Select(ToCallHistoryItem).ToArray();
                 });
             }
 
-            private CallHistoryItem FilterHistoryItem(CommunicationLogDto.HistoryItemDto h)
+            private CallHistoryItem ToCallHistoryItem(CommunicationLogDto.HistoryItemDto h)
             {
                 // Only the call-out item type counts as outgoing; every other type, missed
                 // included, is treated as incoming.
-                var type = h.ItemType.Equals(TelepoConst.HistoryItemTypeCallOut, StringComparison.OrdinalIgnoreCase) ? UC.Common.CallDirection.Out : UC.Common.CallDirection.In;
+                var direction = h.ItemType.Equals(TelepoConst.HistoryItemTypeCallOut, StringComparison.OrdinalIgnoreCase) ? UC.Common.CallDirection.Out : UC.Common.CallDirection.In;
                 // A missed item marks only incoming calls as unanswered; outgoing calls always
                 // count as answered.
-                var isAnswered = !(type == UC.Common.CallDirection.In &&
+                var isAnswered = !(direction == UC.Common.CallDirection.In &&
                     h.ItemType.Equals(TelepoConst.HistoryItemTypeMissed, StringComparison.OrdinalIgnoreCase));
 
                 var remote = Device.CreateContact(new ContactInfo(h.RemoteParty.Number, h.RemoteParty.DisplayName));
                 // The owner is caller on outgoing items and called party on incoming ones, with
                 // the remote contact in the other role.
-                var local = type == UC.Common.CallDirection.Out ? Device.OwnerContactInt : remote;
-                var remoteType = type == UC.Common.CallDirection.Out ? remote : Device.OwnerContactInt;
+                var caller = direction == UC.Common.CallDirection.Out ? Device.OwnerContactInt : remote;
+                var called = direction == UC.Common.CallDirection.Out ? remote : Device.OwnerContactInt;
 
-                var result = new CallHistoryItem(h.ItemId)
+                return new CallHistoryItem(h.ItemId)
                 {
-                    Direction = type,
+                    Direction = direction,
                     IsAnswered = isAnswered,
                     Duration = TimeSpan.FromSeconds(h.Duration),
                     StartTimeUtc = h.StartTime.ToUniversalTime(),
-                    CalledContact = remoteType,
-                    CallerContact = local
+                    CalledContact = called,
+                    CallerContact = caller
                 };
-
-                return result;
             }
 
         }
@@ -150,16 +148,16 @@ namespace Device.Telepo
                 {
                     // Calls are placed through one of the user's registered devices.
                     var remotes = await state.RestClient.GetCallRemoteList();
-                    var defaultDevice = TelepoConst.DevicePremium;
+                    var deviceType = TelepoConst.DevicePremium;
                     // The premium device type is preferred. Without it, the first listed device
                     // type is used, and if the list holds none the premium type is still sent.
                     if (!remotes.Devices.Device.ToEnumerableWithNullCheck().Any(d => d.DeviceType.Equals(TelepoConst.DevicePremium, StringComparison.OrdinalIgnoreCase)))
                     {
-                        var premiumDevice = remotes.Devices.Device.ToEnumerableWithNullCheck().Select(d => d.DeviceType).FirstOrDefault();
-                        if (!premiumDevice.IsNullOrEmpty())
-                            defaultDevice = premiumDevice;
+                        var firstDeviceType = remotes.Devices.Device.ToEnumerableWithNullCheck().Select(d => d.DeviceType).FirstOrDefault();
+                        if (!firstDeviceType.IsNullOrEmpty())
+                            deviceType = firstDeviceType;
                     }
-                    await state.RestClient.MakeCall(destination.DialString, defaultDevice);
+                    await state.RestClient.MakeCall(destination.DialString, deviceType);
                     
                     return (Call)null;
                 });
@@ -192,13 +190,11 @@ namespace Device.Telepo
 
             internal void WsMessageHandler(CallEventDto e)
             {
-                var callKey = e.CallId;
-
                 // A released call is removed whatever its direction or sequence number, before any
                 // state mapping.
                 if (e.State == TelepoConst.CallStateReleased)
                 {
-                    CallHub.RemoveCallByHostId(callKey);
+                    CallHub.RemoveCallByHostId(e.CallId);
                     return;
                 }
 
@@ -221,18 +217,18 @@ namespace Device.Telepo
                         return;
                 }
 
-                var number = StripSipPrefix(e.LocalNumber);
-                var dest = StripSipPrefix(e.RemoteNumber);
+                var localNumber = StripSipPrefix(e.LocalNumber);
+                var remoteNumber = StripSipPrefix(e.RemoteNumber);
 
                 // The event reports local and remote from the device's view; for incoming calls
                 // they are swapped so Caller is always the dialing party.
-                var local = isOutgoing ? number : dest;
-                var remote = isOutgoing ? dest : number;
+                var caller = isOutgoing ? localNumber : remoteNumber;
+                var called = isOutgoing ? remoteNumber : localNumber;
 
-                var localContact = Device.CreateContact(new ContactInfo(local, null));
-                var remoteContact = Device.CreateContact(new ContactInfo(remote, null));
+                var callerContact = Device.CreateContact(new ContactInfo(caller, null));
+                var calledContact = Device.CreateContact(new ContactInfo(called, null));
 
-                CallHub.UpdateCall(new CallUpdateInfo(callKey, state) { Called = remoteContact, Caller = localContact });
+                CallHub.UpdateCall(new CallUpdateInfo(e.CallId, state) { Called = calledContact, Caller = callerContact });
             }
 
             private static string StripSipPrefix(string sip)
