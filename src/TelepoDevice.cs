@@ -267,7 +267,7 @@ namespace Device.Telepo
             {
               // Reconnects only when no state is held; otherwise this returns the current
               // connection.
-              await UpdateObject(arg.InitialState.Cast<TelepoDeviceLoadState>());
+              await Connect(arg.InitialState.Cast<TelepoDeviceLoadState>());
               // A contact info request doubles as a liveness check of the REST session.
               await mutex.ReaderLock(state => state.RestClient.GetContactInfo());
             }
@@ -275,14 +275,14 @@ namespace Device.Telepo
             {
                 // Any failure drops the whole connection so the next keep-alive pass signs in from
                 // scratch; the exception is rethrown so the caller still sees the failure.
-                await ReadyState(HookState.HookOnnhookdirect);
+                await Disconnect(HookState.HookOnnhookdirect);
                 throw;
             }
         }
 
-        private Task ReadyState(HookState e)
+        private Task Disconnect(HookState hookState)
         {
-            // Returning null clears the held state, which is what lets UpdateObject build a new
+            // Returning null clears the held state, which is what lets Connect build a new
             // one later.
             async Task<TelepoDeviceState> NextState(TelepoDeviceState state)
             {
@@ -290,22 +290,22 @@ namespace Device.Telepo
                 {
                     await (state?.Disconnect() ?? Task.CompletedTask);
                 }
-                catch (Exception e0)
+                catch (Exception exc)
                 {
                     // A failing disconnect is only logged, so teardown always proceeds.
-                    Logger.Exception(e0, "ReadyState","Telepo");
+                    Logger.Exception(exc, "Disconnect","Telepo");
                 } finally {
                     // Disposal and the not-ready signal sit in finally so they run even when
                     // disconnecting fails.
                     state?.Dispose();
-                    ReadyState(false, e);
+                    ReadyState(false, hookState);
                 }
                 return null;
             }
             return mutex.UpdateObject(NextState);
         }
 
-        private Task UpdateObject(TelepoDeviceLoadState e)
+        private Task Connect(TelepoDeviceLoadState loadState)
         {
             async Task<TelepoDeviceState> NextState(TelepoDeviceState state)
             {
@@ -323,11 +323,11 @@ namespace Device.Telepo
                     {
                         // A new client is made each pass so it picks up the token as it stands
                         // now, including the cleared one.
-                        rest = new TelepoRestClient(TelepoProvider.AccessToken, e.Host)
+                        rest = new TelepoRestClient(TelepoProvider.AccessToken, loadState.Host)
                         {
-                            User = e.Username,
-                            Password = e.Password,
-                            Domain = e.Domain
+                            User = loadState.Username,
+                            Password = loadState.Password,
+                            Domain = loadState.Domain
                         };
                         if (rest.Token.IsNullOrEmpty())
                         {
@@ -353,7 +353,7 @@ namespace Device.Telepo
                 {
                     // The REST client is disposed here because no state object will own it when
                     // the exception propagates.
-                    Logger.Exception(exc, "UpdateObject","Telepo");
+                    Logger.Exception(exc, "Connect","Telepo");
                     rest?.Dispose();
                     throw;
                 }
@@ -366,12 +366,12 @@ namespace Device.Telepo
                 {
                     // Only the host name of the configured URL is passed, so a scheme or path in
                     // Host does not reach the event connection.
-                    await ws.Connect(new Uri(e.Host).Host, e.Username, e.Password, e.Domain);
+                    await ws.Connect(new Uri(loadState.Host).Host, loadState.Username, loadState.Password, loadState.Domain);
                 }
                 catch (Exception exc)
                 {
                     // No state object will own either client, so both are disposed here.
-                    Logger.Exception(exc, "UpdateObject","Telepo");
+                    Logger.Exception(exc, "Connect","Telepo");
                     ws.Dispose();
                     rest.Dispose();
                     throw;
@@ -386,7 +386,7 @@ namespace Device.Telepo
                 // The returned state takes ownership of both clients and disposes them when the
                 // device is torn down.
                 ReadyState(true, HookState.HookOffnormal);
-                return new TelepoDeviceState(e, rest, ws);
+                return new TelepoDeviceState(loadState, rest, ws);
             }
             return mutex.UpdateObject(NextState);
         }
@@ -411,7 +411,7 @@ namespace Device.Telepo
         {
             // Unloading tears down the connection the same way a failed keep-alive does, only with
             // a different hook state.
-            return ReadyState(HookState.HookOnhookhook);
+            return Disconnect(HookState.HookOnhookhook);
         }
 
         private void WsMessageHandler(object e)
