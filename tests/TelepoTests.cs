@@ -48,12 +48,12 @@ namespace Device.Telepo.Tests
         }
     }
 
-    public class JobTests : IClassFixture<ServerFixture>, IAsyncLifetime
+    public class TelepoTests : IClassFixture<ServerFixture>, IAsyncLifetime
     {
         private readonly ServerFixture _fixture;
         private readonly List<TelepoDevice> _loaded = new();
 
-        public JobTests(ServerFixture fixture)
+        public TelepoTests(ServerFixture fixture)
         {
             _fixture = fixture;
             TelepoProvider.AccessToken = string.Empty;
